@@ -162,7 +162,7 @@ namespace DalnoZo.RadMusicScriptBuilder
 				}
 				else if (String.Equals(Arg, "-noforceredundantlogicandevents", StringComparison.Ordinal))
 				{
-					ForceRedundantLogicAndEvents = true;
+					ForceRedundantLogicAndEvents = false;
 				}
 				else if (String.Equals(Arg, "-includegroups", StringComparison.Ordinal))
 				{
